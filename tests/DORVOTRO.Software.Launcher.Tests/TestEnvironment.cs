@@ -1,0 +1,27 @@
+using Xunit;
+
+// Every test points HOME and the data folder at its own temp folder, so tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace DORVOTRO.Software.Launcher.Tests;
+
+/// <summary>
+/// Gives each test a fresh home folder: LauncherStorage, LauncherLog and the desktop resolve
+/// under it, never under the real user profile.
+/// </summary>
+public abstract class TestEnvironment : IDisposable
+{
+    protected TestEnvironment()
+    {
+        Root = Directory.CreateTempSubdirectory("dorvotro-test-").FullName;
+        Environment.SetEnvironmentVariable("HOME", Root);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));
+    }
+
+    protected string Root { get; }
+
+    public virtual void Dispose()
+    {
+        try { Directory.Delete(Root, true); } catch { }
+    }
+}
