@@ -15,7 +15,8 @@ public abstract class TestEnvironment : IDisposable
     {
         Root = Directory.CreateTempSubdirectory("dorvotro-test-").FullName;
         Environment.SetEnvironmentVariable("HOME", Root);
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));
+        // GetFolderPath answers "" for a folder that does not exist yet, so it is made here.
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(Root, "data")).FullName);
     }
 
     protected string Root { get; }
