@@ -3,9 +3,9 @@ namespace DORVOTRO.Software.Launcher;
 public static class LicenseTrustConfiguration
 {
     /// <summary>
-    /// Hex SHA-256 of the key's SubjectPublicKeyInfo, the same form as
-    /// LicenseTrustRecord.Fingerprint. It must change together with the key below, or pinning
-    /// fails.
+    /// Hex SHA-256 of the PEM text itself (the bytes the constant below decodes to, final newline
+    /// included), the same form as LicenseTrustRecord.Fingerprint. It must change together with
+    /// the key below, or pinning fails.
     /// </summary>
     public const string PinnedPublicKeyFingerprint =
         "dd7501229624011970f3a6225ab3a642611c21f8d023a1f039b4ee79b658276f";

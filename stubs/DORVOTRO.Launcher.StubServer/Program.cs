@@ -1,6 +1,6 @@
 // Stand-in for the maker's launcher server (not available here). It serves the launcher's server
 // contract on 127.0.0.1 from a data folder: the catalog and its packages, which it zips and hashes
-// itself. Licensed downloads are always refused.
+// itself. The licence server is not rebuilt: every licence call and licensed download is refused.
 using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;
@@ -31,6 +31,11 @@ app.MapGet("/download/{appKey}", (string appKey) =>
         return Refuse(StatusCodes.Status403Forbidden, "license_invalid");
     return Results.File(BuildPackage(Path.Combine(folder, "files")), "application/zip", appKey + ".zip");
 });
+
+app.MapPost("/license/activate", () => Refuse(StatusCodes.Status403Forbidden, "license_invalid"));
+app.MapPost("/license/trial", () => Refuse(StatusCodes.Status403Forbidden, "trial_unavailable"));
+app.MapPost("/license/refresh", () => Refuse(StatusCodes.Status403Forbidden, "license_invalid"));
+app.MapPost("/license/deactivate", () => Refuse(StatusCodes.Status403Forbidden, "license_invalid"));
 
 app.Run();
 

@@ -8,7 +8,7 @@ public sealed class LicenseTrustRecord
     public string PublicKeyPem { get; set; } = "";
 
     /// <summary>
-    /// SHA-256 SubjectPublicKeyInfo, HEX.
+    /// SHA-256 of the PEM text (not of the SubjectPublicKeyInfo), HEX.
     /// </summary>
     public string Fingerprint { get; set; } = "";
 
