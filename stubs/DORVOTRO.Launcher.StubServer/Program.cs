@@ -1,12 +1,16 @@
 // Stand-in for the maker's launcher server (not available here). It serves the launcher's server
 // contract on 127.0.0.1 from a data folder: the catalog and its packages, which it zips and hashes
 // itself. The licence server is not rebuilt: every licence call and licensed download is refused.
+// The account calls are a plain sign-in stand-in: any e-mail with '@' and any non-empty password
+// get a random token that expires; accounts own nothing (no entitlements).
+using System.Collections.Concurrent;
 using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;
 
 var builder = WebApplication.CreateBuilder(args);
 var app = builder.Build();
+var sessions = new ConcurrentDictionary<string, (string Email, DateTimeOffset ExpiresAt)>();
 var dataDirectory = Path.GetFullPath(builder.Configuration["data"] ?? Path.Combine(builder.Environment.ContentRootPath, "data"));
 
 app.MapGet("/catalog", (HttpRequest request, string? channel, string? architecture) =>
@@ -37,7 +41,43 @@ app.MapPost("/license/trial", () => Refuse(StatusCodes.Status403Forbidden, "tria
 app.MapPost("/license/refresh", () => Refuse(StatusCodes.Status403Forbidden, "license_invalid"));
 app.MapPost("/license/deactivate", () => Refuse(StatusCodes.Status403Forbidden, "license_invalid"));
 
+app.MapPost("/account/login", (JsonObject body) =>
+{
+    var email = body["email"]?.GetValue<string>() ?? "";
+    if (!email.Contains('@') || string.IsNullOrEmpty(body["password"]?.GetValue<string>()))
+        return Refuse(StatusCodes.Status401Unauthorized, "invalid_credentials");
+    var token = Convert.ToHexString(RandomNumberGenerator.GetBytes(32)).ToLowerInvariant();
+    var expiresAt = DateTimeOffset.UtcNow.AddHours(12);
+    sessions[token] = (email, expiresAt);
+    return Results.Json(new JsonObject { ["ok"] = true, ["access_token"] = token, ["expires_at"] = expiresAt.ToString("O") });
+});
+
+app.MapGet("/account/me", (HttpRequest request) =>
+{
+    if (!sessions.TryGetValue(BearerToken(request), out var session) || session.ExpiresAt <= DateTimeOffset.UtcNow)
+        return Refuse(StatusCodes.Status401Unauthorized, "unauthorized");
+    return Results.Json(new JsonObject
+    {
+        ["ok"] = true,
+        ["account"] = new JsonObject { ["email"] = session.Email, ["display_name"] = session.Email[..session.Email.IndexOf('@')] },
+        ["expires_at"] = session.ExpiresAt.ToString("O"),
+        ["entitlements"] = new JsonArray()
+    });
+});
+
+app.MapPost("/account/logout", (HttpRequest request) =>
+{
+    sessions.TryRemove(BearerToken(request), out _);
+    return Results.Json(new JsonObject { ["ok"] = true });
+});
+
 app.Run();
+
+static string BearerToken(HttpRequest request)
+{
+    var header = request.Headers.Authorization.ToString();
+    return header.StartsWith("Bearer ", StringComparison.Ordinal) ? header["Bearer ".Length..].Trim() : "";
+}
 
 static JsonObject ReadManifest(string folder)
     => JsonNode.Parse(File.ReadAllText(Path.Combine(folder, "app.json")))!.AsObject();
