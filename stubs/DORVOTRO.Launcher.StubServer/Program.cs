@@ -1,12 +1,13 @@
 // Stand-in for the maker's launcher server (not available here). It serves the launcher's server
-// contract on 127.0.0.1 from a data folder: the catalog and its packages, which it zips and hashes
-// itself. The licence server is not rebuilt: every licence call and licensed download is refused.
+// contract on 127.0.0.1 from a data folder: the catalog and its packages and the launcher's own
+// update, which it zips and hashes itself. The licence server is not rebuilt: every licence call and licensed download is refused.
 // The account calls are a plain sign-in stand-in: any e-mail with '@' and any non-empty password
 // get a random token that expires; accounts own nothing (no entitlements).
 using System.Collections.Concurrent;
 using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;
+using DORVOTRO.Software.Launcher.Services;
 
 var builder = WebApplication.CreateBuilder(args);
 var app = builder.Build();
@@ -19,7 +20,7 @@ app.MapGet("/catalog", (HttpRequest request, string? channel, string? architectu
     foreach (var folder in Directory.GetDirectories(Path.Combine(dataDirectory, "apps")).Order(StringComparer.Ordinal))
     {
         var entry = ReadManifest(folder);
-        entry["release"] = CatalogRelease(request, folder, entry, channel ?? "stable", architecture ?? "");
+        entry["release"] = CatalogRelease(request, folder, entry, channel ?? "stable", architecture ?? "", "download/" + Path.GetFileName(folder));
         apps.Add(entry);
     }
     return Results.Json(new JsonObject { ["ok"] = true, ["apps"] = apps });
@@ -35,6 +36,17 @@ app.MapGet("/download/{appKey}", (string appKey) =>
         return Refuse(StatusCodes.Status403Forbidden, "license_invalid");
     return Results.File(BuildPackage(Path.Combine(folder, "files")), "application/zip", appKey + ".zip");
 });
+
+app.MapGet("/launcher/update", (HttpRequest request, string? channel, string? architecture, string? version) =>
+{
+    var folder = Path.Combine(dataDirectory, "launcher");
+    var release = CatalogRelease(request, folder, ReadManifest(folder), channel ?? "stable", architecture ?? "", "launcher/download");
+    var newer = release is not null && VersionComparer.Compare(release["version"]!.GetValue<string>(), version ?? "") > 0;
+    return Results.Json(new JsonObject { ["ok"] = true, ["update_available"] = newer, ["release"] = newer ? release : null });
+});
+
+app.MapGet("/launcher/download", () =>
+    Results.File(BuildPackage(Path.Combine(dataDirectory, "launcher", "files")), "application/zip", "launcher.zip"));
 
 app.MapPost("/license/activate", () => Refuse(StatusCodes.Status403Forbidden, "license_invalid"));
 app.MapPost("/license/trial", () => Refuse(StatusCodes.Status403Forbidden, "trial_unavailable"));
@@ -89,7 +101,7 @@ static IResult Refuse(int status, string error)
 /// The manifest's release as the catalog shows it for one channel and architecture, with the
 /// package's address, size and hashes filled in; null when none is published for them.
 /// </summary>
-static JsonNode? CatalogRelease(HttpRequest request, string folder, JsonObject entry, string channel, string architecture)
+static JsonNode? CatalogRelease(HttpRequest request, string folder, JsonObject entry, string channel, string architecture, string downloadPath)
 {
     if (entry["release"] is not JsonObject release
         || release["channel"]?.GetValue<string>() != channel
@@ -102,7 +114,7 @@ static JsonNode? CatalogRelease(HttpRequest request, string folder, JsonObject e
     var result = release.DeepClone().AsObject();
     result.Remove("architectures");
     result["architecture"] = architecture;
-    result["download_url"] = $"{request.Scheme}://{request.Host}/download/{Path.GetFileName(folder)}";
+    result["download_url"] = $"{request.Scheme}://{request.Host}/{downloadPath}";
     result["package_size"] = package.Length;
     result["sha256"] = Sha256(package);
     result["main_executable_sha256"] = Sha256(File.ReadAllBytes(Path.Combine(files, release["main_executable"]!.GetValue<string>())));

@@ -169,7 +169,7 @@ public sealed class InstallationService
         });
     }
 
-    private async Task DownloadAsync(
+    internal async Task DownloadAsync(
         int releaseId,
         string url,
         string target,
@@ -282,14 +282,14 @@ public sealed class InstallationService
         return Convert.ToBase64String(value).TrimEnd('=').Replace('+', '-').Replace('/', '_');
     }
 
-    private static async Task<string> ComputeSha256Async(string file, CancellationToken token)
+    internal static async Task<string> ComputeSha256Async(string file, CancellationToken token)
     {
         await using var stream = File.OpenRead(file);
         var hash = await SHA256.HashDataAsync(stream, token);
         return Convert.ToHexString(hash).ToLowerInvariant();
     }
 
-    private static async Task VerifySha256Async(string file, string expected, CancellationToken token)
+    internal static async Task VerifySha256Async(string file, string expected, CancellationToken token)
     {
         // Only the length is checked here. A 64-character value that is not hex simply fails the
         // comparison below.
@@ -301,7 +301,7 @@ public sealed class InstallationService
             throw new InvalidDataException("Kontrolní součet staženého ZIPu nesedí.");
     }
 
-    private static void ExtractZipSafely(string zipPath, string destination)
+    internal static void ExtractZipSafely(string zipPath, string destination)
     {
         // The trailing separator stops an entry path such as ..\stage2\x from passing a plain
         // prefix match. Entries resolving outside the root abort the whole extraction.
@@ -325,7 +325,7 @@ public sealed class InstallationService
         }
     }
 
-    private static string ResolveContentRoot(string stage, string mainExecutable)
+    internal static string ResolveContentRoot(string stage, string mainExecutable)
     {
         var direct = Path.Combine(stage, NormalizeRelative(mainExecutable));
         if (File.Exists(direct)) return stage;
@@ -345,7 +345,7 @@ public sealed class InstallationService
         return stage;
     }
 
-    private static string ResolveExecutableRelativePath(string root, string configured)
+    internal static string ResolveExecutableRelativePath(string root, string configured)
     {
         var expected = NormalizeRelative(configured);
         if (File.Exists(Path.Combine(root, expected))) return expected;
@@ -437,7 +437,7 @@ public sealed class InstallationService
     private static string SafePathPart(string value)
         => new string(value.Select(c => char.IsLetterOrDigit(c) || c is '-' or '.' or '_' ? c : '-').ToArray()).Trim('-');
 
-    private static void TryDeleteDirectory(string path)
+    internal static void TryDeleteDirectory(string path)
     {
         try { if (Directory.Exists(path)) Directory.Delete(path, true); } catch { }
     }
