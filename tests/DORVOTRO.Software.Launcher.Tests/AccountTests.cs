@@ -5,30 +5,17 @@ using Xunit;
 
 namespace DORVOTRO.Software.Launcher.Tests;
 
-public sealed class AccountTests : TestEnvironment
+public sealed class AccountTests : ServerTestEnvironment
 {
-    private readonly StubServer _server;
     private readonly string _machineId = MachineFingerprint.CreateMachineId();
-
-    public AccountTests()
-    {
-        _server = new StubServer(Root);
-    }
-
-    public override void Dispose()
-    {
-        _server.Dispose();
-        base.Dispose();
-    }
 
     [Fact]
     public async Task Login_GivesSessionThatStorageKeeps_AndRefreshWorks()
     {
-        var storage = new LauncherStorage();
         var service = new AccountService();
 
         var session = await service.LoginAsync("jana@example.cz", "heslo", _machineId);
-        await storage.SaveAccountAsync(session);
+        await Storage.SaveAccountAsync(session);
         var stored = (await new LauncherStorage().LoadAccountAsync())!;
 
         Assert.Equal("jana@example.cz", stored.Email);
@@ -39,8 +26,8 @@ public sealed class AccountTests : TestEnvironment
         var refreshed = await service.GetSessionAsync(stored, _machineId);
         Assert.Equal("jana@example.cz", refreshed.Email);
 
-        await storage.ClearAccountAsync();
-        Assert.Null(await storage.LoadAccountAsync());
+        await Storage.ClearAccountAsync();
+        Assert.Null(await Storage.LoadAccountAsync());
     }
 
     [Fact]

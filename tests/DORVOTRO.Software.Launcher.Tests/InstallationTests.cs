@@ -13,28 +13,18 @@ namespace DORVOTRO.Software.Launcher.Tests;
 /// The window's install, update, repair, launch, uninstall, shortcut and catalog jobs, through the
 /// same services it calls, against the stand-in server.
 /// </summary>
-public sealed class InstallationTests : TestEnvironment
+public sealed class InstallationTests : ServerTestEnvironment
 {
-    private readonly StubServer _server;
-    private readonly LauncherStorage _storage;
     private readonly InstallationService _installer;
 
     public InstallationTests()
     {
-        _server = new StubServer(Root);
-        _storage = new LauncherStorage();
-        _installer = new InstallationService(_storage);
-    }
-
-    public override void Dispose()
-    {
-        _server.Dispose();
-        base.Dispose();
+        _installer = new InstallationService(Storage);
     }
 
     private async Task<LauncherApplication> CatalogAppAsync(string appKey)
     {
-        var catalog = await new CatalogService(_storage).GetCatalogAsync("stable");
+        var catalog = await new CatalogService(Storage).GetCatalogAsync("stable");
         return catalog.Apps.Single(x => x.AppKey == appKey);
     }
 
@@ -46,12 +36,12 @@ public sealed class InstallationTests : TestEnvironment
     {
         var record = await InstallFreeAppAsync();
 
-        Assert.Equal(Path.Combine(_storage.AppsDirectory, "free-app"), record.InstallPath);
+        Assert.Equal(Path.Combine(Storage.AppsDirectory, "free-app"), record.InstallPath);
         Assert.True(File.Exists(Path.Combine(record.InstallPath, "free-app.sh")));
-        var stored = (await _storage.LoadStateAsync()).Find("free-app");
+        var stored = (await Storage.LoadStateAsync()).Find("free-app");
         Assert.Equal("1.0.0", stored!.Version);
         Assert.Equal((await CatalogAppAsync("free-app")).Release!.MainExecutableSha256, stored.MainExecutableSha256);
-        Assert.Empty(Directory.GetFileSystemEntries(_storage.TempDirectory));
+        Assert.Empty(Directory.GetFileSystemEntries(Storage.TempDirectory));
     }
 
     [Fact]
@@ -61,20 +51,20 @@ public sealed class InstallationTests : TestEnvironment
         Directory.CreateDirectory(Path.Combine(first.InstallPath, "data"));
         File.WriteAllText(Path.Combine(first.InstallPath, "data", "notes.txt"), "moje poznámky");
 
-        var manifestPath = Path.Combine(_server.DataDirectory, "apps", "free-app", "app.json");
+        var manifestPath = Path.Combine(Server.DataDirectory, "apps", "free-app", "app.json");
         var manifest = JsonNode.Parse(File.ReadAllText(manifestPath))!;
         manifest["release"]!["id"] = 102;
         manifest["release"]!["version"] = "1.1.0";
         File.WriteAllText(manifestPath, manifest.ToJsonString());
-        File.AppendAllText(Path.Combine(_server.DataDirectory, "apps", "free-app", "files", "free-app.sh"), "# 1.1.0\n");
+        File.AppendAllText(Path.Combine(Server.DataDirectory, "apps", "free-app", "files", "free-app.sh"), "# 1.1.0\n");
 
         var updated = await InstallFreeAppAsync(InstallMode.Update);
 
         Assert.Equal("1.1.0", updated.Version);
-        Assert.Equal(102, (await _storage.LoadStateAsync()).Find("free-app")!.ReleaseId);
+        Assert.Equal(102, (await Storage.LoadStateAsync()).Find("free-app")!.ReleaseId);
         Assert.Equal("moje poznámky", File.ReadAllText(Path.Combine(updated.InstallPath, "data", "notes.txt")));
         Assert.EndsWith("# 1.1.0\n", File.ReadAllText(Path.Combine(updated.InstallPath, "free-app.sh")));
-        Assert.Single(Directory.GetDirectories(_storage.AppsDirectory));
+        Assert.Single(Directory.GetDirectories(Storage.AppsDirectory));
     }
 
     [Fact]
@@ -109,7 +99,7 @@ public sealed class InstallationTests : TestEnvironment
         await _installer.UninstallAsync(record);
 
         Assert.False(Directory.Exists(record.InstallPath));
-        Assert.Null((await _storage.LoadStateAsync()).Find("free-app"));
+        Assert.Null((await Storage.LoadStateAsync()).Find("free-app"));
     }
 
     [Fact]
@@ -128,7 +118,7 @@ public sealed class InstallationTests : TestEnvironment
     [Fact]
     public async Task CatalogSearchAndCategoryFilter()
     {
-        var catalog = await new CatalogService(_storage).GetCatalogAsync("stable");
+        var catalog = await new CatalogService(Storage).GetCatalogAsync("stable");
         var items = catalog.Apps.Select(x => new AppItemViewModel(x, null, null)).ToList();
 
         string[] Visible(string search, string category)
@@ -144,14 +134,14 @@ public sealed class InstallationTests : TestEnvironment
     [Fact]
     public async Task CachedCatalogThatFailsValidation_IsRefused()
     {
-        var service = new CatalogService(_storage);
+        var service = new CatalogService(Storage);
         var catalog = await service.GetCatalogAsync("stable");
-        await _storage.SaveCatalogCacheAsync("stable", RuntimeArchitecture.Current, catalog);
-        await service.ValidateCatalogAsync((await _storage.LoadCatalogCacheAsync("stable", RuntimeArchitecture.Current))!);
+        await Storage.SaveCatalogCacheAsync("stable", RuntimeArchitecture.Current, catalog);
+        await service.ValidateCatalogAsync((await Storage.LoadCatalogCacheAsync("stable", RuntimeArchitecture.Current))!);
 
         catalog.Apps[0].Release!.Sha256 = "abc";
-        await _storage.SaveCatalogCacheAsync("stable", RuntimeArchitecture.Current, catalog);
-        var cached = (await _storage.LoadCatalogCacheAsync("stable", RuntimeArchitecture.Current))!;
+        await Storage.SaveCatalogCacheAsync("stable", RuntimeArchitecture.Current, catalog);
+        var cached = (await Storage.LoadCatalogCacheAsync("stable", RuntimeArchitecture.Current))!;
         await Assert.ThrowsAsync<InvalidDataException>(() => service.ValidateCatalogAsync(cached));
 
         cached.Apps[0].Release!.Sha256 = new string('a', 64);
@@ -196,7 +186,7 @@ public sealed class InstallationTests : TestEnvironment
         var error = await Assert.ThrowsAsync<InvalidDataException>(() => _installer.InstallOrUpdateAsync(app, InstallMode.Repair));
 
         Assert.StartsWith("ZIP obsahuje nebezpečnou cestu", error.Message);
-        Assert.Empty(Directory.GetFiles(_storage.DataDirectory, "escaped.txt", SearchOption.AllDirectories));
+        Assert.Empty(Directory.GetFiles(Storage.DataDirectory, "escaped.txt", SearchOption.AllDirectories));
         AssertUntouched(installed);
     }
 
@@ -215,7 +205,7 @@ public sealed class InstallationTests : TestEnvironment
         var other = await Assert.ThrowsAsync<InvalidDataException>(() => _installer.InstallOrUpdateAsync(app, InstallMode.Update));
         Assert.Contains("jinou architekturu", other.Message);
 
-        Assert.Empty(Directory.GetFileSystemEntries(_storage.TempDirectory));
+        Assert.Empty(Directory.GetFileSystemEntries(Storage.TempDirectory));
         AssertUntouched(installed);
     }
 
@@ -223,8 +213,8 @@ public sealed class InstallationTests : TestEnvironment
     {
         Assert.Equal(["free-app.sh"], Directory.GetFileSystemEntries(installed.InstallPath).Select(Path.GetFileName));
         Assert.StartsWith("#!/bin/sh\n# Sample app", File.ReadAllText(Path.Combine(installed.InstallPath, "free-app.sh")));
-        Assert.Single(Directory.GetDirectories(_storage.AppsDirectory));
-        Assert.Equal(installed.ReleaseId, _storage.LoadStateAsync().Result.Find("free-app")!.ReleaseId);
+        Assert.Single(Directory.GetDirectories(Storage.AppsDirectory));
+        Assert.Equal(installed.ReleaseId, Storage.LoadStateAsync().Result.Find("free-app")!.ReleaseId);
     }
 
     /// <summary>

@@ -12,25 +12,15 @@ namespace DORVOTRO.Software.Launcher.Tests;
 /// The licence jobs through LicenseService. The stand-in licence server refuses every call, so
 /// no lease here is ever signed by the pinned key and every check must refuse.
 /// </summary>
-public sealed class LicenseTests : TestEnvironment
+public sealed class LicenseTests : ServerTestEnvironment
 {
     private static readonly string ExecutableSha256 = new('e', 64);
-    private readonly StubServer _server;
-    private readonly LauncherStorage _storage;
     private readonly string _machineId = MachineFingerprint.CreateMachineId();
     private readonly LicenseService _service;
 
     public LicenseTests()
     {
-        _server = new StubServer(Root);
-        _storage = new LauncherStorage();
-        _service = new LicenseService(_storage, _machineId);
-    }
-
-    public override void Dispose()
-    {
-        _server.Dispose();
-        base.Dispose();
+        _service = new LicenseService(Storage, _machineId);
     }
 
     private LicenseRecord StoredLicense(string lease) => new()
@@ -52,12 +42,12 @@ public sealed class LicenseTests : TestEnvironment
         var license = StoredLicense("e30.AAAA");
         var unsigned = await Assert.ThrowsAsync<InvalidDataException>(() => _service.ValidateStoredLeaseAsync(license, ExecutableSha256));
         Assert.StartsWith("Podpis licence", unsigned.Message);
-        var trust = await _storage.LoadLicenseTrustAsync();
+        var trust = await Storage.LoadLicenseTrustAsync();
         Assert.Equal(LicenseTrustConfiguration.PinnedPublicKeyFingerprint, trust!.Fingerprint);
         Assert.Equal(LicenseTrustConfiguration.PinnedPublicKeyPemBase64, trust.PublicKeyPem);
 
         trust.Fingerprint = new string('a', 64);
-        await _storage.SaveLicenseTrustAsync(trust);
+        await Storage.SaveLicenseTrustAsync(trust);
         var refused = await Assert.ThrowsAsync<InvalidDataException>(() => _service.ValidateStoredLeaseAsync(license, ExecutableSha256));
         Assert.StartsWith("Uložený licenční klíč neodpovídá", refused.Message);
         await Assert.ThrowsAsync<InvalidDataException>(() => _service.ActivatePaidAsync("licensed-app", "DORVOTRO-TEST-TEST-TEST"));
@@ -71,15 +61,15 @@ public sealed class LicenseTests : TestEnvironment
         var trial = await Assert.ThrowsAsync<InvalidOperationException>(() => _service.StartTrialAsync("licensed-app"));
         Assert.Equal("Trial pro toto zařízení není dostupný.", trial.Message);
 
-        Assert.Empty((await _storage.LoadStateAsync()).Licenses);
+        Assert.Empty((await Storage.LoadStateAsync()).Licenses);
     }
 
     [Fact]
     public async Task InstallingLicensedAppWithoutLease_IsStopped()
     {
-        var catalog = await new CatalogService(_storage).GetCatalogAsync("stable");
+        var catalog = await new CatalogService(Storage).GetCatalogAsync("stable");
         var app = catalog.Apps.Single(x => x.AppKey == "licensed-app");
-        var installer = new InstallationService(_storage);
+        var installer = new InstallationService(Storage);
         Assert.True(new AppItemViewModel(app, null, null).RequiresLicense);
 
         var noLease = await Assert.ThrowsAsync<InvalidOperationException>(() =>
@@ -88,8 +78,8 @@ public sealed class LicenseTests : TestEnvironment
         var refused = await Assert.ThrowsAsync<InvalidOperationException>(() => installer.InstallOrUpdateAsync(app, InstallMode.Install));
         Assert.Equal("Licence už není platná.", refused.Message);
 
-        Assert.False(Directory.Exists(_storage.AppsDirectory));
-        Assert.Empty((await _storage.LoadStateAsync()).Applications);
+        Assert.False(Directory.Exists(Storage.AppsDirectory));
+        Assert.Empty((await Storage.LoadStateAsync()).Applications);
     }
 
     [Fact]
@@ -110,9 +100,9 @@ public sealed class LicenseTests : TestEnvironment
 
         // Turning the clock back: the last trusted server time is past the offline window.
         license.OfflineUntil = DateTimeOffset.UtcNow.AddDays(3);
-        var trust = (await _storage.LoadLicenseTrustAsync())!;
+        var trust = (await Storage.LoadLicenseTrustAsync())!;
         trust.LastTrustedServerTimeUtc = DateTimeOffset.UtcNow.AddDays(5);
-        await _storage.SaveLicenseTrustAsync(trust);
+        await Storage.SaveLicenseTrustAsync(trust);
         var rolledBack = await Assert.ThrowsAsync<InvalidOperationException>(() => _service.ValidateStoredLeaseAsync(license, ExecutableSha256));
         Assert.StartsWith("Offline platnost licence vypršela", rolledBack.Message);
     }

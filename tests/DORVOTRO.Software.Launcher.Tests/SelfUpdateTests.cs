@@ -10,33 +10,18 @@ namespace DORVOTRO.Software.Launcher.Tests;
 /// The launcher's self-update: the check and package handling through SelfUpdateService, and the
 /// updater program run on folders of the test's own (never the test's own output folder).
 /// </summary>
-public sealed class SelfUpdateTests : TestEnvironment
+public sealed class SelfUpdateTests : ServerTestEnvironment
 {
-    private readonly StubServer _server;
-    private readonly LauncherStorage _storage;
-
-    public SelfUpdateTests()
-    {
-        _server = new StubServer(Root);
-        _storage = new LauncherStorage();
-    }
-
-    public override void Dispose()
-    {
-        _server.Dispose();
-        base.Dispose();
-    }
-
     [Fact]
     public async Task Check_ReportsNewerLauncher_AndNothingForTheSameVersion()
     {
-        var service = new SelfUpdateService(_storage);
+        var service = new SelfUpdateService(Storage);
         var newer = await service.CheckAsync("stable");
         Assert.True(newer.UpdateAvailable);
         Assert.Equal("1.1.0", newer.Release!.Version);
         Assert.Equal(64, newer.Release.Sha256.Length);
 
-        var manifestPath = Path.Combine(_server.DataDirectory, "launcher", "app.json");
+        var manifestPath = Path.Combine(Server.DataDirectory, "launcher", "app.json");
         var manifest = JsonNode.Parse(File.ReadAllText(manifestPath))!;
         manifest["release"]!["version"] = LauncherConstants.Version;
         File.WriteAllText(manifestPath, manifest.ToJsonString());
@@ -48,17 +33,17 @@ public sealed class SelfUpdateTests : TestEnvironment
     [Fact]
     public async Task PackageWithWrongSha256_IsRefusedAndNothingStarts()
     {
-        var release = (await new SelfUpdateService(_storage).CheckAsync("stable")).Release!;
+        var release = (await new SelfUpdateService(Storage).CheckAsync("stable")).Release!;
         release.Sha256 = new string('0', 64);
         var reports = new List<InstallProgress>();
 
         var error = await Assert.ThrowsAsync<InvalidDataException>(() =>
-            new SelfUpdateService(_storage).PrepareAndStartUpdateAsync(release, new SynchronousProgress(reports.Add)));
+            new SelfUpdateService(Storage).PrepareAndStartUpdateAsync(release, new SynchronousProgress(reports.Add)));
 
         Assert.Equal("Kontrolní součet staženého ZIPu nesedí.", error.Message);
         Assert.DoesNotContain(reports, x => x.Percent >= 90);
-        Assert.Empty(Directory.GetFileSystemEntries(_storage.TempDirectory));
-        Assert.False(File.Exists(Path.Combine(_storage.DataDirectory, "logs", "updater.log")));
+        Assert.Empty(Directory.GetFileSystemEntries(Storage.TempDirectory));
+        Assert.False(File.Exists(Path.Combine(Storage.DataDirectory, "logs", "updater.log")));
     }
 
     [Fact]

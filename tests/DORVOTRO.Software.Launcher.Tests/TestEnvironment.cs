@@ -1,3 +1,4 @@
+using DORVOTRO.Software.Launcher.Services;
 using Xunit;
 
 // Every test points HOME and the data folder at its own temp folder, so tests run one at a time.
@@ -24,5 +25,26 @@ public abstract class TestEnvironment : IDisposable
     public virtual void Dispose()
     {
         try { Directory.Delete(Root, true); } catch { }
+    }
+}
+
+/// <summary>
+/// A test home with the stand-in server running and the launcher's storage under that home.
+/// </summary>
+public abstract class ServerTestEnvironment : TestEnvironment
+{
+    protected ServerTestEnvironment()
+    {
+        Server = new StubServer(Root);
+        Storage = new LauncherStorage();
+    }
+
+    protected StubServer Server { get; }
+    protected LauncherStorage Storage { get; }
+
+    public override void Dispose()
+    {
+        Server.Dispose();
+        base.Dispose();
     }
 }
