@@ -221,15 +221,7 @@ public sealed class InstallationService
             // The error body is parsed as JSON only to pick out an "error" code. Non-JSON bodies
             // fall back to the generic message that includes the status code.
             var raw = await response.Content.ReadAsStringAsync(token);
-            string? error = null;
-            try
-            {
-                using var document = JsonDocument.Parse(raw);
-                if (document.RootElement.TryGetProperty("error", out var errorElement))
-                    error = errorElement.GetString();
-            }
-            catch { }
-            throw new InvalidOperationException(DownloadErrorText(error, response.StatusCode));
+            throw new InvalidOperationException(DownloadErrorText(ReadErrorCode(raw), response.StatusCode));
         }
 
         // Content-Length is preferred for progress. The catalogue size is the fallback, and zero
@@ -257,6 +249,22 @@ public sealed class InstallationService
         // SHA-256 check that follows.
         if (expectedSize > 0 && readTotal != expectedSize)
             throw new InvalidDataException($"Velikost balíčku nesedí. Očekáváno {expectedSize}, staženo {readTotal} bajtů.");
+    }
+
+    /// <summary>
+    /// The "error" code of a refused call's JSON body, or null for a body without one.
+    /// </summary>
+    internal static string? ReadErrorCode(string raw)
+    {
+        string? error = null;
+        try
+        {
+            using var document = JsonDocument.Parse(raw);
+            if (document.RootElement.TryGetProperty("error", out var errorElement))
+                error = errorElement.GetString();
+        }
+        catch { }
+        return error;
     }
 
     private static string DownloadErrorText(string? error, System.Net.HttpStatusCode status)

@@ -47,17 +47,7 @@ internal static class LauncherApi
             {
                 var raw = await response.Content.ReadAsStringAsync();
                 if (!response.IsSuccessStatusCode)
-                {
-                    string? error = null;
-                    try
-                    {
-                        using var document = JsonDocument.Parse(raw);
-                        if (document.RootElement.TryGetProperty("error", out var errorElement))
-                            error = errorElement.GetString();
-                    }
-                    catch { }
-                    throw new InvalidOperationException(errorText(error, response.StatusCode));
-                }
+                    throw new InvalidOperationException(errorText(InstallationService.ReadErrorCode(raw), response.StatusCode));
                 try
                 {
                     return JsonSerializer.Deserialize<T>(raw) ?? throw new JsonException("Prázdná odpověď.");
