@@ -280,10 +280,11 @@ internal static class Program
             {
                 // Directory.Move fails when the destination exists, so each attempt first deletes
                 // it. This matters for rollback, where the target may hold leftovers of the new
-                // version.
+                // version. The delete is tried once per attempt, so this loop's retries bound it.
                 if (Directory.Exists(destination))
                 {
-                    DeleteDirectoryWithRetry(destination, logFile);
+                    NormalizeAttributes(destination);
+                    Directory.Delete(destination, true);
                 }
 
                 Directory.Move(source, destination);

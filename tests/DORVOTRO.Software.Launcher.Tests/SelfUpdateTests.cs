@@ -78,6 +78,37 @@ public sealed class SelfUpdateTests : ServerTestEnvironment
         Assert.Equal("started", WaitForMarker(target));
     }
 
+    [Fact]
+    public void Updater_RollbackOntoLockedFile_GivesUpWithinItsRetries()
+    {
+        var target = MakeLauncherFolder("launcher", "old");
+        var source = MakeLauncherFolder("new", "new");
+        // With no execute bit and no program here to open it, the new launcher fails to start.
+        File.SetUnixFileMode(Path.Combine(source, "launcher.sh"), UnixFileMode.UserRead | UnixFileMode.UserWrite);
+        var locked = Path.Combine(Directory.CreateDirectory(Path.Combine(source, "locked")).FullName, "file");
+        File.WriteAllText(locked, "new");
+        // An immutable file can't be deleted, as a file Windows keeps locked; RunUpdater waits 60 s.
+        Assert.Equal(0, Chattr("+i", locked));
+        try
+        {
+            var (exitCode, errorOutput) = RunUpdater(source, target);
+
+            Assert.Equal(1, exitCode);
+            Assert.Contains("Adresář nelze přesunout", errorOutput);
+        }
+        finally
+        {
+            Chattr("-R", "-i", Root);
+        }
+    }
+
+    private static int Chattr(params string[] arguments)
+    {
+        using var chattr = Process.Start("chattr", arguments)!;
+        chattr.WaitForExit();
+        return chattr.ExitCode;
+    }
+
     private string MakeLauncherFolder(string name, string version)
     {
         var folder = Directory.CreateDirectory(Path.Combine(Root, name)).FullName;
@@ -101,9 +132,11 @@ public sealed class SelfUpdateTests : ServerTestEnvironment
                  })
             start.ArgumentList.Add(argument);
         using var updater = Process.Start(start)!;
-        var errorOutput = updater.StandardError.ReadToEnd();
-        Assert.True(updater.WaitForExit(60_000));
-        return (updater.ExitCode, errorOutput);
+        var errorOutput = updater.StandardError.ReadToEndAsync();
+        var exitedInTime = updater.WaitForExit(60_000);
+        if (!exitedInTime) updater.Kill();
+        Assert.True(exitedInTime);
+        return (updater.ExitCode, errorOutput.Result);
     }
 
     private static string WaitForMarker(string folder)
